@@ -348,7 +348,7 @@ namespace TelbeDor.Multiplayer.Runtime
             _strafeDirectionX = networkStrafeDirectionX.Value;
             _strafeDirectionZ = networkStrafeDirectionZ.Value;
             bool movementInputHeld = networkMovementInputHeld.Value;
-            bool movementInputPressed = movementInputHeld && networkIsStopped.Value;
+            bool movementInputPressed = movementInputHeld && !networkIsStopped.Value;
             bool movementInputTapped = movementInputPressed;
             
             UpdateAnimator(
