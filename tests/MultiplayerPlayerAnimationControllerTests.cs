@@ -248,8 +248,7 @@ namespace TelbeDor.Multiplayer.Tests
         [Fact]
         public void AnimatorGuardsSkipOrReenable()
         {
-            MultiplayerPlayerAnimationController withoutAnimator = null;
-            ErrorsOf(() => withoutAnimator = Spawn(true, withAnimator: false));
+            ErrorsOf(() => Spawn(true, withAnimator: false));
             MultiplayerPlayerAnimationController withoutController = Spawn(true);
             withoutController.animator.runtimeAnimatorController = null;
             MultiplayerPlayerAnimationController disabled = Spawn(true);
