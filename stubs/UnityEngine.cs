@@ -31,7 +31,14 @@ namespace UnityEngine
         /// <summary>
         /// This direction with a length of one, or zero where it is too short to have a direction.
         /// </summary>
-        public Vector3 normalized => magnitude > 1e-5f ? new Vector3(x / magnitude, y / magnitude, z / magnitude) : new Vector3();
+        public Vector3 normalized
+        {
+            get
+            {
+                float length = magnitude;
+                return length > 1e-5f ? new Vector3(x / length, y / length, z / length) : new Vector3();
+            }
+        }
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
