@@ -382,7 +382,7 @@ namespace TelbeDor.Multiplayer.Runtime
             // Safety check - ensure animator is valid
             if (animator == null)
             {
-                Debug.LogWarning($"Animator is null in UpdateAnimator");
+                Debug.LogWarning("Animator is null in UpdateAnimator");
                 return;
             }
             
