@@ -209,15 +209,14 @@ namespace TelbeDor.Multiplayer.Runtime
         {
             Vector3 currentPosition = transform.position;
             Vector3 deltaPosition = currentPosition - lastPosition;
-            // This local hides the currentSpeed field. It is the raw speed from one frame's
-            // displacement: 0.05 m in 0.016 s gives 3.125 m/s, which is gait 2 with the default
-            // thresholds.
-            float currentSpeed = deltaPosition.magnitude / Time.deltaTime;
+            // The raw speed from one frame's displacement: 0.05 m in 0.016 s gives 3.125 m/s, which
+            // is gait 2 with the default thresholds.
+            float rawSpeed = deltaPosition.magnitude / Time.deltaTime;
             
             // Detect movement based on speed thresholds
-            bool isMoving = currentSpeed > movementThreshold;
-            bool isRunning = currentSpeed > runThreshold;
-            bool isSprinting = currentSpeed > sprintThreshold;
+            bool isMoving = rawSpeed > movementThreshold;
+            bool isRunning = rawSpeed > runThreshold;
+            bool isSprinting = rawSpeed > sprintThreshold;
             
             // Detect movement input
             _movementInputHeld = isMoving;
@@ -276,9 +275,9 @@ namespace TelbeDor.Multiplayer.Runtime
             
             // Only update network variables if values changed significantly
             // This reduces network traffic
-            if (Mathf.Abs(networkMoveSpeed.Value - currentSpeed) > 0.1f)
+            if (Mathf.Abs(networkMoveSpeed.Value - rawSpeed) > 0.1f)
             {
-                networkMoveSpeed.Value = currentSpeed;
+                networkMoveSpeed.Value = rawSpeed;
             }
             if (networkCurrentGait.Value != gait)
             {
@@ -320,7 +319,7 @@ namespace TelbeDor.Multiplayer.Runtime
             
             // Update local animator with all the synced fields for owner
             UpdateAnimator(
-                currentSpeed,
+                rawSpeed,
                 gait,
                 grounded,
                 isMoving && !isRunning,
